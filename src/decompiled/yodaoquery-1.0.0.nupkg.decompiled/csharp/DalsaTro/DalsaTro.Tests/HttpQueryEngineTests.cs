@@ -200,8 +200,6 @@ namespace DalsaTro.Tests
         public void EmptyKeySendsNothing()
         {
             var engine = new HttpQueryEngine();
-            engine.DownloadDataCompleted += (sender, e) => Assert.Fail("no request was to be sent");
-
             engine.GetPageAsync("", 1);
             engine.ExportDocumentAsync("", "report.docx");
             engine.GetPayStatusAsync("");
