@@ -4,7 +4,7 @@
 // (resources.example). Callers reach it as their HTTP proxy; it routes their requests by path.
 // Machine translation is not rebuilt: a sentence's translation is the sentence marked with the target
 // language, and a generated document holds the uploaded bytes. The pay service always answers unpaid;
-// the pay QR code and the result page are blank placeholders.
+// the pay QR code and the result page are blank placeholders. Replies are compressed when the request accepts gzip.
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net;
@@ -18,7 +18,10 @@ public static class Server
 
     public static WebApplication Build(string[] args)
     {
-        var app = WebApplication.Create(args);
+        var builder = WebApplication.CreateBuilder(args);
+        builder.Services.AddResponseCompression();
+        var app = builder.Build();
+        app.UseResponseCompression();
         app.MapGet("/translate_a", (HttpRequest request) =>
         {
             string text = request.Query["i"], to = request.Query["to"];

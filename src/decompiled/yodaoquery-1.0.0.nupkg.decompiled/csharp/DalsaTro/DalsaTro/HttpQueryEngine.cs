@@ -51,6 +51,7 @@ namespace DalsaTro
 			headers.Remove("Content-type");
 			httpWebRequest.ContentLength = (long)data.Length;
 			httpWebRequest.CookieContainer = cookie;
+			httpWebRequest.AutomaticDecompression = DecompressionMethods.GZip;
 			foreach (KeyValuePair<string, string> pair in headers)
 			{
 				httpWebRequest.Headers[pair.Key] = pair.Value;
