@@ -225,7 +225,7 @@ namespace DalsaTro
 			stringBuilder.Append(strBound);
 			stringBuilder.Append("\r\n");
 			stringBuilder.Append("content-disposition: form-data; name=\"");
-			stringBuilder.Append("your_file");
+			stringBuilder.Append(s_docKey);
 			stringBuilder.Append(string.Format("\"; filename=\"{0}\"", strFileName));
 			stringBuilder.Append("\r\n");
 			stringBuilder.Append("content-type: " + value);
@@ -247,37 +247,37 @@ namespace DalsaTro
 
 		private string GetUploadUrl()
 		{
-			return (this.m_bDebug ? "http://doctrans-debug.example:50001/" : "http://fanyi.prideto.com/doctrans/") + "doc/upload?" + "from={0}&to={1}&type={2}&filename={3}&parseAll={4}" + "&keyfrom=pc.plugin.doctrans&client=PridetoWordPlugin";
+			return (this.m_bDebug ? s_strDocTransDebugBaseUrl : s_strDocTransBaseUrl) + "doc/upload?" + "from={0}&to={1}&type={2}&filename={3}&parseAll={4}" + s_strCommonUrlParam;
 		}
 
 		private string GetViewPageUrl()
 		{
-			return (m_bDebug ? "http://doctrans-debug.example:50001/" : "http://fanyi.prideto.com/doctrans/") + "doc/viewpage?" + "doc={0}&page={1}" + "&keyfrom=pc.plugin.doctrans&client=PridetoWordPlugin";
+			return (m_bDebug ? s_strDocTransDebugBaseUrl : s_strDocTransBaseUrl) + "doc/viewpage?" + "doc={0}&page={1}" + s_strCommonUrlParam;
 		}
 
 		private string GetExportUrl()
 		{
-			return (m_bDebug ? "http://doctrans-debug.example:50001/" : "http://fanyi.prideto.com/doctrans/") + "doc/download?" + "key={0}" + "&keyfrom=pc.plugin.doctrans&client=PridetoWordPlugin";
+			return (m_bDebug ? s_strDocTransDebugBaseUrl : s_strDocTransBaseUrl) + "doc/download?" + "key={0}" + s_strCommonUrlParam;
 		}
 
 		private string GetPayStatusUrl()
 		{
-			return (m_bDebug ? "http://doctrans-debug.example:50001/" : "http://fanyi.prideto.com/doctrans/") + "doc/paystatus/query?" + "key={0}" + "&keyfrom=pc.plugin.doctrans&client=PridetoWordPlugin";
+			return (m_bDebug ? s_strDocTransDebugBaseUrl : s_strDocTransBaseUrl) + "doc/paystatus/query?" + "key={0}" + s_strCommonUrlParam;
 		}
 
 		private string GetPayUrl()
 		{
-			return (m_bDebug ? "http://doctrans-debug.example:50001/" : "http://fanyi.prideto.com/doctrans/") + "doc/pay?" + "key={0}" + "&keyfrom=pc.plugin.doctrans&client=PridetoWordPlugin";
+			return (m_bDebug ? s_strDocTransDebugBaseUrl : s_strDocTransBaseUrl) + "doc/pay?" + "key={0}" + s_strCommonUrlParam;
 		}
 
 		private string GetGenDocUrl()
 		{
-			return (m_bDebug ? "http://doctrans-debug.example:50001/" : "http://fanyi.prideto.com/doctrans/") + "doc/gendoc?" + "key={0}" + "&keyfrom=pc.plugin.doctrans&client=PridetoWordPlugin";
+			return (m_bDebug ? s_strDocTransDebugBaseUrl : s_strDocTransBaseUrl) + "doc/gendoc?" + "key={0}" + s_strCommonUrlParam;
 		}
 
 		private string GetProgressUrl()
 		{
-			return (m_bDebug ? "http://doctrans-debug.example:50001/" : "http://fanyi.prideto.com/doctrans/") + "progress?" + "key={0}" + "&keyfrom=pc.plugin.doctrans&client=PridetoWordPlugin";
+			return (m_bDebug ? s_strDocTransDebugBaseUrl : s_strDocTransBaseUrl) + "progress?" + "key={0}" + s_strCommonUrlParam;
 		}
 
 		public bool Debug
