@@ -20,12 +20,12 @@ namespace DalsaTro
 		{
             byte[] bytes = Encoding.UTF8.GetBytes(strInput.Trim());
 			MD5CryptoServiceProvider md5CryptoServiceProvider = new MD5CryptoServiceProvider();
-			byte[] array = md5CryptoServiceProvider.ComputeHash(bytes);
+			byte[] hash = md5CryptoServiceProvider.ComputeHash(bytes);
 			md5CryptoServiceProvider.Clear();
 			string result = "";
-			for (int i = 0; i < array.Length; i++)
+			for (int i = 0; i < hash.Length; i++)
 			{
-				result += array[i].ToString("X").PadLeft(2, '0');
+				result += hash[i].ToString("X").PadLeft(2, '0');
 			}
 			return result;
 		}
@@ -111,11 +111,11 @@ namespace DalsaTro
 			}
 			string postBoundary = GetPostBoundary();
 			byte[] uploadData = GetUploadData(strFileName, fileContent, postBoundary);
-            Dictionary<string, string> dictionary = new Dictionary<string, string>();
-            dictionary["Content-type"] = "multipart/form-data; boundary=" + postBoundary;
-			dictionary["MIME-Version"] = "1.0";
-			dictionary["Accept-Encoding"] = "gzip";
-			return HttpPost(uploadUrl, uploadData, m_cookies, dictionary);
+            Dictionary<string, string> headers = new Dictionary<string, string>();
+            headers["Content-type"] = "multipart/form-data; boundary=" + postBoundary;
+			headers["MIME-Version"] = "1.0";
+			headers["Accept-Encoding"] = "gzip";
+			return HttpPost(uploadUrl, uploadData, m_cookies, headers);
 		}
 
 		public void UploadDocumentForTranslateAsync(string strFileName, byte[] fileContent, string strSrcLang, string strDstLang, bool bParseAll)
@@ -219,7 +219,7 @@ namespace DalsaTro
 
 		private byte[] GetUploadData(string strFileName, byte[] fileContent, string strBound)
 		{
-            string value = (Path.GetExtension(strFileName) == ".docx") ? "application/vnd.openxmlformats-officedocument.wordprocessingml.document" : "application/msword";
+            string contentType = (Path.GetExtension(strFileName) == ".docx") ? "application/vnd.openxmlformats-officedocument.wordprocessingml.document" : "application/msword";
 			System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder(256);
 			stringBuilder.Append("--");
 			stringBuilder.Append(strBound);
@@ -228,7 +228,7 @@ namespace DalsaTro
 			stringBuilder.Append(s_docKey);
 			stringBuilder.Append(string.Format("\"; filename=\"{0}\"", strFileName));
 			stringBuilder.Append("\r\n");
-			stringBuilder.Append("content-type: " + value);
+			stringBuilder.Append("content-type: " + contentType);
 			stringBuilder.Append("\r\n\r\n");
 			System.Text.StringBuilder stringBuilder2 = new System.Text.StringBuilder(64);
 			stringBuilder2.Append("\r\n");
@@ -304,9 +304,9 @@ namespace DalsaTro
 
 		private string PrepareTranslateUrl(string strText, string srcLang, string dstLang)
 		{
-            string str = string.Format("{0}", Environment.TickCount);
-			string str2 = s_strClient + strText + str + s_strPrivKey;
-			str2 = GetMD5(str2);
+            string salt = string.Format("{0}", Environment.TickCount);
+			string sign = s_strClient + strText + salt + s_strPrivKey;
+			sign = GetMD5(sign);
 			return string.Format(s_strGalsadexSTTranslationURL, new object[]
 			{
 				HttpUtility.UrlEncode("deskdict.word.plugin"),
@@ -314,8 +314,8 @@ namespace DalsaTro
 				HttpUtility.UrlEncode(strText),
 				HttpUtility.UrlEncode(srcLang),
 				HttpUtility.UrlEncode(dstLang),
-				HttpUtility.UrlEncode(str),
-				HttpUtility.UrlEncode(str2)
+				HttpUtility.UrlEncode(salt),
+				HttpUtility.UrlEncode(sign)
 			});
 		}
 
