@@ -49,7 +49,7 @@ namespace DalsaTro
 			httpWebRequest.Method = "POST";
 			httpWebRequest.ContentType = headers["Content-type"];
 			headers.Remove("Content-type");
-			httpWebRequest.ContentLength = (long)data.Length;
+			httpWebRequest.ContentLength = data.Length;
 			httpWebRequest.CookieContainer = cookie;
 			httpWebRequest.AutomaticDecompression = DecompressionMethods.GZip;
 			foreach (KeyValuePair<string, string> pair in headers)
@@ -78,7 +78,7 @@ namespace DalsaTro
 
 		private string GetPostBoundary()
 		{
-            System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder(s_boundaryLength);
+            StringBuilder stringBuilder = new StringBuilder(s_boundaryLength);
             Random random = new Random();
             for (int i = 0; i < s_boundaryLength; i++)
 			{
@@ -220,7 +220,7 @@ namespace DalsaTro
 		private byte[] GetUploadData(string strFileName, byte[] fileContent, string strBound)
 		{
             string contentType = (Path.GetExtension(strFileName) == ".docx") ? "application/vnd.openxmlformats-officedocument.wordprocessingml.document" : "application/msword";
-			System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder(256);
+			StringBuilder stringBuilder = new StringBuilder(256);
 			stringBuilder.Append("--");
 			stringBuilder.Append(strBound);
 			stringBuilder.Append("\r\n");
@@ -230,7 +230,7 @@ namespace DalsaTro
 			stringBuilder.Append("\r\n");
 			stringBuilder.Append("content-type: " + contentType);
 			stringBuilder.Append("\r\n\r\n");
-			System.Text.StringBuilder stringBuilder2 = new System.Text.StringBuilder(64);
+			StringBuilder stringBuilder2 = new StringBuilder(64);
 			stringBuilder2.Append("\r\n");
 			stringBuilder2.Append("--");
 			stringBuilder2.Append(strBound);
